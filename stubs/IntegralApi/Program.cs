@@ -40,7 +40,7 @@ class Program
             }
             else
             {
-                reply.Add("message", action == "AccessToken" ? "AppKey or AppSecret is wrong" : action == "AliTaoBaoPoint" ? "token is not valid" : "no such api");
+                reply.Add("message", action + " refused: wrong AppKey, AppSecret or token");
             }
             byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString(Newtonsoft.Json.Formatting.None));
             context.Response.ContentType = "application/json";

@@ -14,18 +14,23 @@ public class AliIntegralTests
 
     public AliIntegralTests()
     {
-        using (var conn = new MySqlConnection(ConfigurationManager.ConnectionStrings["Pt"].ConnectionString))
-        {
-            conn.Open();
-            new MySqlCommand(@"DELETE FROM Options; DELETE FROM CustomerVip; DELETE FROM VipGrade; DELETE FROM VipIntegral;
+        Sql(@"DELETE FROM Options; DELETE FROM CustomerVip; DELETE FROM VipGrade; DELETE FROM VipIntegral;
                 INSERT INTO Options VALUES ('UseAliIntegral', '1'), ('AppKey', 'APP_KEY'), ('AppSecret', 'APP_SECRET'),
                     ('UpdateVipWebAipUrl', 'http://127.0.0.1:10087/Api_v2.0/api/');
                 INSERT INTO VipGrade VALUES ('G1', 3), ('G0', NULL);
                 INSERT INTO CustomerVip VALUES ('V1', '13900000001', 'G1'), ('V2', '13900000002', 'G0'), ('V3', '', 'G1');
                 INSERT INTO VipIntegral (Vip, BillDate, Integral) VALUES ('V1', '2024-01-05 10:00', 10), ('V1', '2024-01-31 23:00', -4),
-                    ('V1', '2023-12-31', 100), ('V2', '2024-01-10', 7), ('V2', '2024-02-01', 50);", conn).ExecuteNonQuery();
-        }
+                    ('V1', '2023-12-31', 100), ('V2', '2024-01-10', 7), ('V2', '2024-02-01', 50);");
         File.Delete(WebLog);
+    }
+
+    static void Sql(string sql)
+    {
+        using (var conn = new MySqlConnection(ConfigurationManager.ConnectionStrings["Pt"].ConnectionString))
+        {
+            conn.Open();
+            new MySqlCommand(sql, conn).ExecuteNonQuery();
+        }
     }
 
     static string ReadWebLog()
@@ -57,11 +62,7 @@ public class AliIntegralTests
     [InlineData("1", "V3", "手机号为空")]
     public void AliIntegralExchangeEndsEarly(string useAliIntegral, string vip, string logged)
     {
-        using (var conn = new MySqlConnection(ConfigurationManager.ConnectionStrings["Pt"].ConnectionString))
-        {
-            conn.Open();
-            new MySqlCommand("UPDATE Options SET OptionValue = '" + useAliIntegral + "' WHERE OptionName = 'UseAliIntegral'", conn).ExecuteNonQuery();
-        }
+        Sql("UPDATE Options SET OptionValue = '" + useAliIntegral + "' WHERE OptionName = 'UseAliIntegral'");
         AliIntegral.AliIntegralExchange(vip, "r");
         string log = ReadWebLog();
         Assert.DoesNotContain("交易请求", log);
