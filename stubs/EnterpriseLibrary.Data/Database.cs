@@ -1,17 +1,17 @@
 // Stand-in for Enterprise Library's data block (Microsoft.Practices.EnterpriseLibrary.Data), which no
-// registry here serves: a Database on an ADO.NET DbProviderFactory and a connection string, with the
-// members that the program calls.
+// registry here serves: the abstract Database, and GenericDatabase on an ADO.NET DbProviderFactory and a
+// connection string, with the members that the program calls.
 using System.Data;
 using System.Data.Common;
 
 namespace Microsoft.Practices.EnterpriseLibrary.Data
 {
-    public class Database
+    public abstract class Database
     {
         private readonly string connectionString;
         private readonly DbProviderFactory factory;
 
-        public Database(string connectionString, DbProviderFactory factory)
+        protected Database(string connectionString, DbProviderFactory factory)
         {
             this.connectionString = connectionString;
             this.factory = factory;
@@ -53,6 +53,14 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 adapter.Fill(ds);
             }
             return ds;
+        }
+    }
+
+    public class GenericDatabase : Database
+    {
+        public GenericDatabase(string connectionString, DbProviderFactory dbProviderFactory)
+            : base(connectionString, dbProviderFactory)
+        {
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Torvoza.Core
         /// </summary>
         public static Database NewPtDatabase()
         {
-            return new Database(ConfigurationManager.ConnectionStrings["Pt"].ConnectionString, MySqlConnectorFactory.Instance);
+            return new GenericDatabase(ConfigurationManager.ConnectionStrings["Pt"].ConnectionString, MySqlConnectorFactory.Instance);
         }
 
         /// <summary>
