@@ -277,7 +277,7 @@ namespace TorvoZa.Eip
             }
         }
 
-        /**//// <summary>   
+        /// <summary>   
         /// 创建HTTP请求   
         /// </summary>   
         /// <param name="url">请求的URL</param>   
