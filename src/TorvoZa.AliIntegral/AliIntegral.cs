@@ -262,14 +262,13 @@ namespace TorvoZa.Eip
         {
             try
             {
-                string urlx = url;
                 CookieCollection cookie = new CookieCollection();
-                HttpWebResponse rpx = CreateGetHttpResponse(urlx, null, null, cookie, reqMethod.ToString(), headerDict, parameterJson);
-                StreamReader apx = new StreamReader(rpx.GetResponseStream(), Encoding.UTF8);
-                String value = apx.ReadToEnd();
-                apx.Close();
+                HttpWebResponse response = CreateGetHttpResponse(url, null, null, cookie, reqMethod.ToString(), headerDict, parameterJson);
+                StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+                String value = reader.ReadToEnd();
+                reader.Close();
 
-                return value.ToString();
+                return value;
             }
             catch (Exception ex)
             {
