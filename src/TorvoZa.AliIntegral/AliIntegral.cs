@@ -103,10 +103,10 @@ namespace TorvoZa.Eip
             if (ConvertService.ConvertToString(tokenJo["flag"]).Equals("1"))
             {
                 //积分交易
-                string reqString2 = url + "AliTaoBaoPoint?" + UrlPara.ToString();
+                string pointReqString = url + "AliTaoBaoPoint?" + UrlPara.ToString();
                 WriteTextLog("交易请求" + url + "AliTaoBaoPoint", isFromWebService);
                 headerDict.Add("Authorization", ConvertService.ConvertToString(tokenJo["data"]));
-                var conentObjx = new
+                var contentObj = new
                 {
                     mobile = mobile,
                     integral = (int)integral,
@@ -115,9 +115,9 @@ namespace TorvoZa.Eip
                     remark = remark,
                     level = level
                 };
-                string parameterJson = JsonConvert.SerializeObject(conentObjx);
+                string parameterJson = JsonConvert.SerializeObject(contentObj);
                 WriteTextLog("传参" + parameterJson, isFromWebService);
-                string createpointtradeStr = new requestApi().SendRequest(reqString2, RequestMethod.POST, headerDict, parameterJson);
+                string createpointtradeStr = new requestApi().SendRequest(pointReqString, RequestMethod.POST, headerDict, parameterJson);
                 WriteTextLog("返回请求" + createpointtradeStr, isFromWebService);
             }
             else
