@@ -28,8 +28,8 @@ namespace TorvoZa.Eip
             try
             {
                 //读取爱钱进开启状态
-                string index = Torvoza.Fgs.DAL.Generic.GetOptions("UseAliIntegral").Trim();
-                if (index.Trim() != "1")
+                string useAliIntegral = Torvoza.Fgs.DAL.Generic.GetOptions("UseAliIntegral").Trim();
+                if (useAliIntegral.Trim() != "1")
                 {
                     return;
                 }
